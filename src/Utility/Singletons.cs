@@ -1,0 +1,49 @@
+using System;
+using UnityEngine;
+
+namespace DORNEMEX.Utility
+{
+    // Instance is the component that Unity woke last.
+    public class MonoSingleton<T> : MonoBehaviour where T : MonoSingleton<T>
+    {
+        public static T Instance { get; private set; }
+
+        protected virtual void Awake()
+        {
+            Instance = (T)this;
+        }
+    }
+
+    // Made on first use.
+    public static class BaseSingleton<T> where T : class, new()
+    {
+        static readonly object s_lock = new object();
+        static T s_instance;
+
+        public static T Instance
+        {
+            get
+            {
+                lock (s_lock)
+                {
+                    if (s_instance == null)
+                    {
+                        s_instance = new T();
+                    }
+                    return s_instance;
+                }
+            }
+        }
+    }
+
+    // Made on first use, through Lazy<T>.
+    public static class LazySingleton<T> where T : class, new()
+    {
+        static readonly Lazy<T> s_instance = new Lazy<T>(() => new T());
+
+        public static T Instance
+        {
+            get { return s_instance.Value; }
+        }
+    }
+}
