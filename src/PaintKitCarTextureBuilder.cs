@@ -429,6 +429,15 @@ namespace DORNEMEX.UI.PaintKitTextureBuilder
                 pinstripe1_start = copy_colorpicker(input_pkd.pinstripe1_start);
                 pinstripe2_start = copy_colorpicker(input_pkd.pinstripe2_start);
                 pinstripe3_start = copy_colorpicker(input_pkd.pinstripe3_start);
+                outfit_pinstripe_idx = input_pkd.outfit_pinstripe_idx;
+                outfit_hat_pinstripe_idx = input_pkd.outfit_hat_pinstripe_idx;
+                hat_pinstripe1_start = copy_colorpicker(input_pkd.hat_pinstripe1_start);
+                hat_pinstripe2_start = copy_colorpicker(input_pkd.hat_pinstripe2_start);
+                hat_pinstripe3_start = copy_colorpicker(input_pkd.hat_pinstripe3_start);
+                for (int i = 0; i < OUTFIT_DECAL_SPOTS; ++i)
+                {
+                    decals[i] = input_pkd.decals[i] == null ? null : new SpriteFinderData(input_pkd.decals[i]);
+                }
             }
 
             public static OutfitDefinition MakeDefault()
