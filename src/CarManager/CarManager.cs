@@ -64,11 +64,11 @@ namespace DORNEMEX.CarManager
     // Appearances whose textures changed; whoever shows a car builds a stale one again.
     public static class CarAppearanceManager
     {
-        static readonly HashSet<CarAppearanceId> s_stale_appearances = new HashSet<CarAppearanceId>();
+        static readonly HashSet<CarAppearanceId> g_stale_appearances = new HashSet<CarAppearanceId>();
 
         public static void InvalidateCarAppearance(CarAppearanceId id)
         {
-            s_stale_appearances.Add(id);
+            g_stale_appearances.Add(id);
         }
     }
 }

@@ -10,16 +10,16 @@ namespace DORNEMEX.GameManager
     public static class LeagueManager
     {
         // DIRT has no paint kit bundles.
-        static readonly LeagueType[] s_valid_leagues = { LeagueType.CUP, LeagueType.XFINITY, LeagueType.TRUCK };
+        static readonly LeagueType[] g_valid_leagues = { LeagueType.CUP, LeagueType.XFINITY, LeagueType.TRUCK };
 
         public static bool IsValidLeague(LeagueType league)
         {
-            return Array.IndexOf(s_valid_leagues, league) >= 0;
+            return Array.IndexOf(g_valid_leagues, league) >= 0;
         }
 
         public static LeagueType[] GetValidLeagues()
         {
-            return (LeagueType[])s_valid_leagues.Clone();
+            return (LeagueType[])g_valid_leagues.Clone();
         }
     }
 

@@ -17,20 +17,20 @@ namespace DORNEMEX.Utility
     // Made on first use.
     public static class BaseSingleton<T> where T : class, new()
     {
-        static readonly object s_lock = new object();
-        static T s_instance;
+        static readonly object g_lock = new object();
+        static T g_instance;
 
         public static T Instance
         {
             get
             {
-                lock (s_lock)
+                lock (g_lock)
                 {
-                    if (s_instance == null)
+                    if (g_instance == null)
                     {
-                        s_instance = new T();
+                        g_instance = new T();
                     }
-                    return s_instance;
+                    return g_instance;
                 }
             }
         }
@@ -39,11 +39,11 @@ namespace DORNEMEX.Utility
     // Made on first use, through Lazy<T>.
     public static class LazySingleton<T> where T : class, new()
     {
-        static readonly Lazy<T> s_instance = new Lazy<T>(() => new T());
+        static readonly Lazy<T> g_instance = new Lazy<T>(() => new T());
 
         public static T Instance
         {
-            get { return s_instance.Value; }
+            get { return g_instance.Value; }
         }
     }
 }

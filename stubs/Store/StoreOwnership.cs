@@ -6,27 +6,27 @@ namespace PlatformStore
 {
     public static class StoreOwnership
     {
-        static readonly HashSet<string> s_owned = new HashSet<string>();
+        static readonly HashSet<string> g_owned = new HashSet<string>();
 
         public static bool IsOwned(string item_id)
         {
-            lock (s_owned)
+            lock (g_owned)
             {
-                return s_owned.Contains(item_id);
+                return g_owned.Contains(item_id);
             }
         }
 
         public static void SetOwnedForTest(string item_id, bool owned)
         {
-            lock (s_owned)
+            lock (g_owned)
             {
                 if (owned)
                 {
-                    s_owned.Add(item_id);
+                    g_owned.Add(item_id);
                 }
                 else
                 {
-                    s_owned.Remove(item_id);
+                    g_owned.Remove(item_id);
                 }
             }
         }

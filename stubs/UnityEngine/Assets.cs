@@ -98,14 +98,14 @@ namespace UnityEngine.SceneManagement
 
     public static class SceneManager
     {
-        static readonly Dictionary<string, Scene> s_scenes = new Dictionary<string, Scene>();
+        static readonly Dictionary<string, Scene> g_scenes = new Dictionary<string, Scene>();
 
         public static event Action<Scene, LoadSceneMode> sceneLoaded;
 
         public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode)
         {
             var scene = new Scene { name = sceneName, m_roots = new List<GameObject>() };
-            s_scenes[sceneName] = scene;
+            g_scenes[sceneName] = scene;
             if (sceneLoaded != null)
             {
                 sceneLoaded(scene, mode);
@@ -116,13 +116,13 @@ namespace UnityEngine.SceneManagement
         public static Scene GetSceneByName(string name)
         {
             Scene scene;
-            s_scenes.TryGetValue(name, out scene);
+            g_scenes.TryGetValue(name, out scene);
             return scene;
         }
 
         public static AsyncOperation UnloadSceneAsync(string sceneName)
         {
-            s_scenes.Remove(sceneName);
+            g_scenes.Remove(sceneName);
             return new AsyncOperation();
         }
 

@@ -248,27 +248,27 @@ namespace UnityEngine
     // Kept in memory for the life of the process.
     public static class PlayerPrefs
     {
-        static readonly Dictionary<string, string> s_values = new Dictionary<string, string>();
+        static readonly Dictionary<string, string> g_values = new Dictionary<string, string>();
 
         public static string GetString(string key)
         {
             string value;
-            return s_values.TryGetValue(key, out value) ? value : string.Empty;
+            return g_values.TryGetValue(key, out value) ? value : string.Empty;
         }
 
         public static void SetString(string key, string value)
         {
-            s_values[key] = value;
+            g_values[key] = value;
         }
 
         public static bool HasKey(string key)
         {
-            return s_values.ContainsKey(key);
+            return g_values.ContainsKey(key);
         }
 
         public static void DeleteKey(string key)
         {
-            s_values.Remove(key);
+            g_values.Remove(key);
         }
     }
 }

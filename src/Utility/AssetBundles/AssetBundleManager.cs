@@ -9,11 +9,11 @@ namespace DORNEMEX.Utility.AssetBundles
     // bundle.
     public static class AssetBundleManager
     {
-        static readonly Dictionary<string, AssetBundle> s_bundles = new Dictionary<string, AssetBundle>();
+        static readonly Dictionary<string, AssetBundle> g_bundles = new Dictionary<string, AssetBundle>();
 
         public static IEnumerator LoadBundleAsync(string bundle_name)
         {
-            if (string.IsNullOrEmpty(bundle_name) || s_bundles.ContainsKey(bundle_name))
+            if (string.IsNullOrEmpty(bundle_name) || g_bundles.ContainsKey(bundle_name))
             {
                 yield break;
             }
@@ -21,26 +21,26 @@ namespace DORNEMEX.Utility.AssetBundles
             yield return request;
             if (request.assetBundle != null)
             {
-                s_bundles[bundle_name] = request.assetBundle;
+                g_bundles[bundle_name] = request.assetBundle;
             }
         }
 
         public static bool UnloadBundle(string bundle_name)
         {
             AssetBundle bundle;
-            if (!s_bundles.TryGetValue(bundle_name, out bundle))
+            if (!g_bundles.TryGetValue(bundle_name, out bundle))
             {
                 return false;
             }
             bundle.Unload(false);
-            s_bundles.Remove(bundle_name);
+            g_bundles.Remove(bundle_name);
             return true;
         }
 
         public static string[] GetAssetNamesFromBundle(string bundle_name)
         {
             AssetBundle bundle;
-            if (!s_bundles.TryGetValue(bundle_name, out bundle))
+            if (!g_bundles.TryGetValue(bundle_name, out bundle))
             {
                 return new string[0];
             }
@@ -49,7 +49,7 @@ namespace DORNEMEX.Utility.AssetBundles
 
         public static AssetBundleRequest GetAssetFromBundleAsync<T>(string bundle_name, string asset_name) where T : Object
         {
-            return s_bundles[bundle_name].LoadAssetAsync<T>(asset_name);
+            return g_bundles[bundle_name].LoadAssetAsync<T>(asset_name);
         }
     }
 }
