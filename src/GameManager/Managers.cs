@@ -31,7 +31,7 @@ namespace DORNEMEX.GameManager
             FUTURE
         }
 
-        public const string GAME_YEAR_KEY = "GameYear";
+        const string GAME_YEAR_KEY = "GameYear";
 
         public GameYear GetCurrentYear()
         {

@@ -1,7 +1,8 @@
 // Stand-in for the Unity engine's textures, materials, renderers and cameras. Textures hold their
-// pixels in memory, one level without the mip chain; PNG files are written and read with StbImageWriteSharp and StbImageSharp, and
-// DXT blocks are made with BCnEncoder.Net. The renderer is not rebuilt: Camera.Render draws
-// nothing, so a render target keeps the pixels it was created with.
+// pixels in memory, one level without the mip chain; PNG files are written and read with
+// StbImageWriteSharp and StbImageSharp, and DXT blocks are made with BCnEncoder.Net. The renderer
+// is not rebuilt: Camera.Render draws nothing, so a render target keeps the pixels it was created
+// with.
 using System;
 using System.Collections.Generic;
 using System.IO;
