@@ -17,21 +17,17 @@ namespace DORNEMEX.Utility
     // Made on first use.
     public static class BaseSingleton<T> where T : class, new()
     {
-        static readonly object g_lock = new object();
         static T g_instance;
 
         public static T Instance
         {
             get
             {
-                lock (g_lock)
+                if (g_instance == null)
                 {
-                    if (g_instance == null)
-                    {
-                        g_instance = new T();
-                    }
-                    return g_instance;
+                    g_instance = new T();
                 }
+                return g_instance;
             }
         }
     }

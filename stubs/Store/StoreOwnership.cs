@@ -10,24 +10,18 @@ namespace PlatformStore
 
         public static bool IsOwned(string item_id)
         {
-            lock (g_owned)
-            {
-                return g_owned.Contains(item_id);
-            }
+            return g_owned.Contains(item_id);
         }
 
         public static void SetOwnedForTest(string item_id, bool owned)
         {
-            lock (g_owned)
+            if (owned)
             {
-                if (owned)
-                {
-                    g_owned.Add(item_id);
-                }
-                else
-                {
-                    g_owned.Remove(item_id);
-                }
+                g_owned.Add(item_id);
+            }
+            else
+            {
+                g_owned.Remove(item_id);
             }
         }
     }
