@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using DORNEMEX.GameManager;
 using DORNEMEX.Types;
 using DORNEMEX.UI.PaintKitTextureBuilder;
 
@@ -15,7 +16,7 @@ namespace PaintKitExample
             string[] positional = args.Where(arg => !arg.StartsWith("-")).ToArray();
             LeagueType league;
             int count;
-            if (positional.Length != 3 || !Enum.TryParse(positional[1], out league) || !int.TryParse(positional[2], out count))
+            if (positional.Length != 3 || !Enum.TryParse(positional[1], out league) || !LeagueManager.IsValidLeague(league) || !int.TryParse(positional[2], out count))
             {
                 Console.Error.WriteLine("usage: Example <folder> <CUP|XFINITY|TRUCK> <count> [-batchmode]");
                 return 2;
