@@ -1882,10 +1882,19 @@ namespace DORNEMEX.UI.PaintKitTextureBuilder
 
                 if (m_carnumber_textures[(int)league] != null)
                 {
+                    Destroy(m_carnumber_textures[(int)league].texture);
                     Destroy(m_carnumber_textures[(int)league]);
                 }
                 // The sprite covers the whole texture and is pivoted at its centre.
                 m_carnumber_textures[(int)league] = Sprite.Create(carnum_texture, new Rect(0, 0, carnum_texture.width, carnum_texture.height), new Vector2(0.5f, 0.5f));
+            }
+            else if (car_texture != null)
+            {
+                Destroy(car_texture);
+            }
+            else if (carnum_texture != null)
+            {
+                Destroy(carnum_texture);
             }
 
             return loaded;
@@ -1944,6 +1953,10 @@ namespace DORNEMEX.UI.PaintKitTextureBuilder
             {
                 // Outfit and hat are read at the fixed OUTFIT_DIM size, which matches the outfit
                 // render targets made in get_camera_ready.
+                if (m_outfit_texture != null)
+                {
+                    Destroy(m_outfit_texture);
+                }
                 m_outfit_texture = new Texture2D(OUTFIT_DIM_X, OUTFIT_DIM_Y, TextureFormat.DXT1, true);
                 m_outfit_texture.LoadRawTextureData(outfit_raw_bytes);
                 m_outfit_texture.Apply();
@@ -1961,6 +1974,10 @@ namespace DORNEMEX.UI.PaintKitTextureBuilder
 
             try
             {
+                if (m_hat_texture != null)
+                {
+                    Destroy(m_hat_texture);
+                }
                 m_hat_texture = new Texture2D(OUTFIT_DIM_X, OUTFIT_DIM_Y, TextureFormat.DXT1, true);
                 m_hat_texture.LoadRawTextureData(hat_raw_bytes);
                 m_hat_texture.Apply();
@@ -2096,6 +2113,7 @@ namespace DORNEMEX.UI.PaintKitTextureBuilder
 
             if (m_carnumber_textures[league_slot] != null)
             {
+                Destroy(m_carnumber_textures[league_slot].texture);
                 Destroy(m_carnumber_textures[league_slot]);
             }
             yield return null;

@@ -309,7 +309,11 @@ namespace PaintKitTests
                 Assert.Equal(2, cached_files("outfits"));
                 Assert.Equal("outfit_style_2", texture_name("m_pinstriping"));
 
+                Texture2D rendered_outfit = m_builder.GetRenderedOutfitTexture();
+                Texture2D rendered_hat = m_builder.GetRenderedHatTexture();
                 Assert.True(m_builder.LoadCachedOutfitTexture(new OutfitDefinition(cs), PaintkitMode.OutfitBuilder));
+                Assert.Throws<System.NullReferenceException>(() => rendered_outfit.GetRawTextureData());
+                Assert.Throws<System.NullReferenceException>(() => rendered_hat.GetRawTextureData());
                 Assert.False(m_builder.LoadCachedOutfitTexture(new OutfitDefinition(), PaintkitMode.OutfitBuilder));
             }
             finally
