@@ -919,17 +919,17 @@ namespace DORNEMEX.UI.PaintKitTextureBuilder
 
             m_texture_swapper.SetTexture(m_logos_and_detail_lines_mat.name, GetPrimarySprite(pkd).texture);
 
-            m_car_base_color_block.SetColor("_Color", pkd.base_color.GetColorBasement());
+            m_car_base_color_block.SetColor("_Color", pkd.base_color.GetColorBase());
             m_car_base_color.SetPropertyBlock(m_car_base_color_block);
 
             set_pinstriping(pkd);
 
-            m_car_number_color_block.SetColor("_BackgroundColor", pkd.base_color.GetColorBasement());
-            m_car_number_color_block.SetColor("_PaintColor1_GradientStart", pkd.car_number_fill_color.GetColorBasement());
+            m_car_number_color_block.SetColor("_BackgroundColor", pkd.base_color.GetColorBase());
+            m_car_number_color_block.SetColor("_PaintColor1_GradientStart", pkd.car_number_fill_color.GetColorBase());
             m_car_number_color_block.SetColor("_PaintColor1_GradientEnd", Color.black);
-            m_car_number_color_block.SetColor("_PaintColor2_GradientStart", pkd.car_number_outline_color.GetColorBasement());
+            m_car_number_color_block.SetColor("_PaintColor2_GradientStart", pkd.car_number_outline_color.GetColorBase());
             m_car_number_color_block.SetColor("_PaintColor2_GradientEnd", Color.black);
-            m_car_number_color_block.SetColor("_PaintColor3_GradientStart", pkd.car_number_accent_color.GetColorBasement());
+            m_car_number_color_block.SetColor("_PaintColor3_GradientStart", pkd.car_number_accent_color.GetColorBase());
             m_car_number_color_block.SetColor("_PaintColor3_GradientEnd", Color.black);
             set_numbers(pkd.car_number, m_car_number_color_block);
         }
@@ -2282,12 +2282,12 @@ namespace DORNEMEX.UI.PaintKitTextureBuilder
         {
             SpriteFinderData sfd_for_pinstripe = pkd.pinstripe;
 
-            Color pinstripe_start = pkd.pinstripe1_start.GetColorBasement();
-            Color pinstripe_end = pkd.pinstripe1_end.GetColorBasement();
-            Color pinstripe2_start = pkd.pinstripe2_start.GetColorBasement();
-            Color pinstripe2_end = pkd.pinstripe2_end.GetColorBasement();
-            Color pinstripe3_start = pkd.pinstripe3_start.GetColorBasement();
-            Color pinstripe3_end = pkd.pinstripe3_end.GetColorBasement();
+            Color pinstripe_start = pkd.pinstripe1_start.GetColorBase();
+            Color pinstripe_end = pkd.pinstripe1_end.GetColorBase();
+            Color pinstripe2_start = pkd.pinstripe2_start.GetColorBase();
+            Color pinstripe2_end = pkd.pinstripe2_end.GetColorBase();
+            Color pinstripe3_start = pkd.pinstripe3_start.GetColorBase();
+            Color pinstripe3_end = pkd.pinstripe3_end.GetColorBase();
 
             Sprite sprite_for_car = find_car_layer_detail_texture(pkd, m_pinstripes, sfd_for_pinstripe);
             m_texture_swapper.SetTexture(m_pinstriping.name, sprite_for_car != null ? sprite_for_car.texture : m_invisible_texture.texture);
@@ -2322,9 +2322,9 @@ namespace DORNEMEX.UI.PaintKitTextureBuilder
             // DecalsOnly; before that, outfit colours are not applied.
             if (m_pinstriping_color_block != null)
             {
-                Color pinstripe_start = pkd.pinstripe1_start.GetColorBasement();
-                Color pinstripe2_start = pkd.pinstripe2_start.GetColorBasement();
-                Color pinstripe3_start = pkd.pinstripe3_start.GetColorBasement();
+                Color pinstripe_start = pkd.pinstripe1_start.GetColorBase();
+                Color pinstripe2_start = pkd.pinstripe2_start.GetColorBase();
+                Color pinstripe3_start = pkd.pinstripe3_start.GetColorBase();
 
                 m_pinstriping_color_block.SetColor("_PaintColor1_GradientStart", pinstripe_start);
                 m_pinstriping_color_block.SetColor("_PaintColor1_GradientEnd", Color.black);
@@ -2351,9 +2351,9 @@ namespace DORNEMEX.UI.PaintKitTextureBuilder
                 // the gradient starts change, so the hat keeps the black ends set above.
                 m_outfit_pinstriping_mesh.SetPropertyBlock(m_pinstriping_color_block);
 
-                pinstripe_start = pkd.hat_pinstripe1_start.GetColorBasement();
-                pinstripe2_start = pkd.hat_pinstripe2_start.GetColorBasement();
-                pinstripe3_start = pkd.hat_pinstripe3_start.GetColorBasement();
+                pinstripe_start = pkd.hat_pinstripe1_start.GetColorBase();
+                pinstripe2_start = pkd.hat_pinstripe2_start.GetColorBase();
+                pinstripe3_start = pkd.hat_pinstripe3_start.GetColorBase();
 
                 m_pinstriping_color_block.SetColor("_PaintColor1_GradientStart", pinstripe_start);
                 m_pinstriping_color_block.SetColor("_PaintColor2_GradientStart", pinstripe2_start);

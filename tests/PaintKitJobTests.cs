@@ -167,9 +167,9 @@ namespace PaintKitTests
             Assert.False(decal_set(CarModel.CHEVY, LeagueType.CUP).gameObject.activeSelf);
             Assert.Equal("1_dec_9", set.GetMaterial(DecalCarGraphicGroups.HOOD).mainTexture.name);
             Assert.Equal("1_dec_2", set.GetMaterial(DecalCarGraphicGroups.DECKLID).mainTexture.name);
-            Assert.Equal(pkd.base_color.GetColorBasement(), color(field<MeshRenderer>("m_car_base_color"), "_Color"));
-            Assert.Equal(pkd.pinstripe2_start.GetColorBasement(), color(field<MeshRenderer>("m_square_pinstriping_mesh"), "_PaintColor2_GradientStart"));
-            Assert.Equal(pkd.car_number_fill_color.GetColorBasement(), color(set.m_number_mesh_renderers[2], "_PaintColor1_GradientStart"));
+            Assert.Equal(pkd.base_color.GetColorBase(), color(field<MeshRenderer>("m_car_base_color"), "_Color"));
+            Assert.Equal(pkd.pinstripe2_start.GetColorBase(), color(field<MeshRenderer>("m_square_pinstriping_mesh"), "_PaintColor2_GradientStart"));
+            Assert.Equal(pkd.car_number_fill_color.GetColorBase(), color(set.m_number_mesh_renderers[2], "_PaintColor1_GradientStart"));
             Assert.False(set.m_tens_number_mesh_renderers[0].gameObject.activeSelf);
 
             m_builder.SetOneCarDecal(DecalCarGraphicGroups.REAR_WHEEL, new SpriteFinderData(1, 1, 0));
@@ -205,8 +205,8 @@ namespace PaintKitTests
             Assert.Equal("3_dec_1", set.chest.mainTexture.name);
             Assert.Equal("3_dec_5", set.hat.mainTexture.name);
             Assert.Equal("1_dec_3", set.back.mainTexture.name);
-            Assert.Equal(od.pinstripe2_start.GetColorBasement(), color(field<MeshRenderer>("m_outfit_pinstriping_mesh"), "_PaintColor2_GradientStart"));
-            Assert.Equal(od.hat_pinstripe2_start.GetColorBasement(), color(field<MeshRenderer>("m_hat_pinstriping_mesh"), "_PaintColor2_GradientStart"));
+            Assert.Equal(od.pinstripe2_start.GetColorBase(), color(field<MeshRenderer>("m_outfit_pinstriping_mesh"), "_PaintColor2_GradientStart"));
+            Assert.Equal(od.hat_pinstripe2_start.GetColorBase(), color(field<MeshRenderer>("m_hat_pinstriping_mesh"), "_PaintColor2_GradientStart"));
             Assert.Equal(Color.black, color(field<MeshRenderer>("m_hat_pinstriping_mesh"), "_PaintColor2_GradientEnd"));
 
             run(m_builder.DisablePaintKit());

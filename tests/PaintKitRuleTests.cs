@@ -92,7 +92,7 @@ namespace PaintKitTests
             // "paint121": only the second layer has two colours.
             m_builder.BuildCarTexture(pkd);
             Assert.Equal(Color.black, color(mesh, "_PaintColor1_GradientEnd"));
-            Assert.Equal(pkd.pinstripe2_end.GetColorBasement(), color(mesh, "_PaintColor2_GradientEnd"));
+            Assert.Equal(pkd.pinstripe2_end.GetColorBase(), color(mesh, "_PaintColor2_GradientEnd"));
 
             pkd.pinstripe = new SpriteFinderData(pkd.pinstripe.asset_bundle_idx, 0, 2);
             m_builder.BuildCarTexture(pkd);

@@ -67,7 +67,7 @@ namespace DORNEMEX.UI.Screens.Common_PaintKit
         }
 
         // The palette's colour for the ids, without the metallic finish.
-        public Color GetColorBasement()
+        public Color GetColorBase()
         {
             int rgb = Convert.ToInt32(g_palette_colors[(int)palette][color_id], 16);
             var color = new Color(((rgb >> 16) & 0xFF) / 255.0f, ((rgb >> 8) & 0xFF) / 255.0f, (rgb & 0xFF) / 255.0f);
