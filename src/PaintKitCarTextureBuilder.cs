@@ -818,8 +818,7 @@ namespace DORNEMEX.UI.PaintKitTextureBuilder
 
         private string get_bundle_name(int bundle_idx)
         {
-            string bundle_name = m_bundle_names[bundle_idx];
-            return bundle_name;
+            return m_bundle_names[bundle_idx];
         }
 
         private void get_camera_ready(LeagueType league)
@@ -1081,26 +1080,22 @@ namespace DORNEMEX.UI.PaintKitTextureBuilder
 
         public Texture GetLiveCarTexture()
         {
-            Texture result = m_car_cam.targetTexture;
-            return result;
+            return m_car_cam.targetTexture;
         }
 
         public Texture GetLiveCarNumberTexture()
         {
-            Texture result = m_car_number_cam.targetTexture;
-            return result;
+            return m_car_number_cam.targetTexture;
         }
 
         public Texture GetLiveOutfitTexture()
         {
-            Texture result = m_outfit_cam.targetTexture;
-            return result;
+            return m_outfit_cam.targetTexture;
         }
 
         public Texture GetLiveHatTexture()
         {
-            Texture result = m_hat_cam.targetTexture;
-            return result;
+            return m_hat_cam.targetTexture;
         }
 
         public void CopyRenderTextureToLiveTexture()
@@ -1198,7 +1193,7 @@ namespace DORNEMEX.UI.PaintKitTextureBuilder
             for (int i = 0; i < m_opened_asset_idxs.Count; ++i)
             {
                 int asset_bundle_idx = m_opened_asset_idxs[i];
-                bool unload_status = AssetBundleManager.UnloadBundle(get_bundle_name(asset_bundle_idx));
+                AssetBundleManager.UnloadBundle(get_bundle_name(asset_bundle_idx));
                 yield return Resources.UnloadUnusedAssets();
             }
         }
@@ -1512,8 +1507,7 @@ namespace DORNEMEX.UI.PaintKitTextureBuilder
 
         private T get_abr_value<T>(AssetBundleRequest abr) where T : class
         {
-            T sprite = abr.asset as T;
-            return sprite;
+            return abr.asset as T;
         }
 
         /// <summary>
@@ -2366,12 +2360,12 @@ namespace DORNEMEX.UI.PaintKitTextureBuilder
 
         void set_numbers(CareerCarNumberId number, MaterialPropertyBlock car_number_color_block)
         {
-            ICareerCarNumberInfo data = ((IDataList<ICareerCarNumberInfo, CareerCarNumberId>)GSProxy.gameState.GetGameDataProvider().careerCarNumberList).GetById(number);
+            ICareerCarNumberInfo data = GSProxy.gameState.GetGameDataProvider().careerCarNumberList.GetById(number);
             // An unknown number falls back to the DEFAULT_CAR_NUMBER entry. The result is still
             // used without a null check, so that entry must exist.
             if (data == null)
             {
-                data = ((IDataList<ICareerCarNumberInfo, CareerCarNumberId>)GSProxy.gameState.GetGameDataProvider().careerCarNumberList)[DEFAULT_CAR_NUMBER];
+                data = GSProxy.gameState.GetGameDataProvider().careerCarNumberList[DEFAULT_CAR_NUMBER];
             }
             // A number with no texture leaves the previous number texture and the renderers as
             // they were.

@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using Newtonsoft.Json;
 using UnityEngine;
-using DORNEMEX.Types;
 using DORNEMEX.Types.Serializables;
 
 namespace DORNEMEX.GameManager
@@ -34,7 +33,7 @@ namespace DORNEMEX.GameManager
     }
 
     // Read from a data file that lists each car number with its number image, in the same folder.
-    public class CareerCarNumberList : IDataList<ICareerCarNumberInfo, CareerCarNumberId>
+    public class CareerCarNumberList
     {
         class CarNumberEntry
         {

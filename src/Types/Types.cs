@@ -8,12 +8,4 @@ namespace DORNEMEX.Types
         DIRT,
         MAX
     }
-
-    public interface IDataList<TInfo, TId>
-    {
-        TInfo this[int index] { get; }
-        int Count { get; }
-        TInfo GetById(TId id);
-        bool ContainsId(TId id);
-    }
 }
