@@ -115,7 +115,7 @@ namespace DORNEMEX.UI.PaintKitTextureBuilder
                 car_number_outline_color = new DORNEMEXColorPickerColor(default_bank_id - 1, default_shade_id, default_palette, false);
                 car_number_accent_color = new DORNEMEXColorPickerColor(default_bank_id - 2, default_shade_id, default_palette, false);
 
-                int[] default_decal_set = new int[5] {9, 2, 4, 2, 9};
+                int[] default_decal_set = new int[CAR_DECAL_SPOTS] {9, 2, 4, 2, 9};
                 // Fill in the default decals
                 for (int i = 0; i < decals.Length; i++)
                 {
@@ -386,11 +386,11 @@ namespace DORNEMEX.UI.PaintKitTextureBuilder
                 pinstripe3_start = new DORNEMEXColorPickerColor(0, 0, default_palette, true);
 
                 // Fill in the default decals
-                decals[0] = new SpriteFinderData((int)PaintKitCarTextureBuilder.AssetBundleOffsets.DECAL_DIRT, 3, 1);
-                decals[1] = new SpriteFinderData((int)PaintKitCarTextureBuilder.AssetBundleOffsets.DECAL_DIRT, 3, 2);
-                decals[2] = new SpriteFinderData((int)PaintKitCarTextureBuilder.AssetBundleOffsets.DECAL_DIRT, 3, 3);
-                decals[3] = new SpriteFinderData((int)PaintKitCarTextureBuilder.AssetBundleOffsets.DECAL_DIRT, 3, 4);
-                decals[4] = new SpriteFinderData((int)PaintKitCarTextureBuilder.AssetBundleOffsets.DECAL_DIRT, 3, 5);
+                decals[0] = new SpriteFinderData((int)PaintKitCarTextureBuilder.AssetBundleOffsets.DECAL_DIRT, (int)PaintKitDecalSet.Set.sponsor, 1);
+                decals[1] = new SpriteFinderData((int)PaintKitCarTextureBuilder.AssetBundleOffsets.DECAL_DIRT, (int)PaintKitDecalSet.Set.sponsor, 2);
+                decals[2] = new SpriteFinderData((int)PaintKitCarTextureBuilder.AssetBundleOffsets.DECAL_DIRT, (int)PaintKitDecalSet.Set.sponsor, 3);
+                decals[3] = new SpriteFinderData((int)PaintKitCarTextureBuilder.AssetBundleOffsets.DECAL_DIRT, (int)PaintKitDecalSet.Set.sponsor, 4);
+                decals[4] = new SpriteFinderData((int)PaintKitCarTextureBuilder.AssetBundleOffsets.DECAL_DIRT, (int)PaintKitDecalSet.Set.sponsor, 5);
                 outfit_pinstripe_idx = 0;
                 outfit_hat_pinstripe_idx = 0;
                 hat_pinstripe1_start = new DORNEMEXColorPickerColor(0, 0, default_palette, true);
